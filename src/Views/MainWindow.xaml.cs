@@ -20,7 +20,7 @@ namespace projetGroupy2Back.Views
 
         private void DashboardButton_Click(object sender, RoutedEventArgs e)
         {
-            ShowView(new Dashboard());
+            ShowView(new Stat());
         }
 
         private void OrdersButton_Click(object sender, RoutedEventArgs e)
@@ -93,7 +93,7 @@ namespace projetGroupy2Back.Views
         // Méthode pour charger le Dashboard
         private void LoadDashboard()
         {
-            ShowView(new Dashboard());
+            ShowView(new Stat());
         }
 
         // Méthode utilitaire pour afficher les vues

@@ -221,6 +221,7 @@ namespace projetGroupy2Back.Views
                         .Select(x => new MessageClientRow
                         {
                             IdMessage = x.mc.IdMessage,
+                            IdPrevente = x.m.IdPrevente,
                             IdClient = x.mc.IdClient,
                             Titre = x.m.Titre,
                             Contenu = x.m.Contenu,
