@@ -18,3 +18,8 @@ INSERT INTO prevente (id_prevente, id_produit, quantite, prix_prevente, date_lim
 
 INSERT INTO facture (id_facture, numero_facture, date_facture, id_client, id_produit, id_prevente, quantite, prix_unitaire, montant_ttc) VALUES
     (1, 'FAC-0001', NOW(), 2, 1, 1, 2, 49.00, 98.00);
+
+INSERT INTO message (id_message, id_prevente, id_vendeur, titre, contenu, type_message, date_creation) VALUES
+    (1, 1, 1, 'Prévente ouverte', 'La prévente du casque audio est ouverte jusqu''à la date limite.', 'info', NOW());
+
+INSERT INTO message_client (id_message, id_client) VALUES (1, 2);

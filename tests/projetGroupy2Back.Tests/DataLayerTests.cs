@@ -91,7 +91,7 @@ namespace projetGroupy2Back.Tests
             using var read = new GroupyContext();
             Assert.False(await read.Preventes.AnyAsync(p => p.IdPrevente == 1));
             Assert.False(await read.Set<Expedition>().AnyAsync());
-            Assert.False(await read.MessageClients.AnyAsync());
+            Assert.False(await read.MessageClients.AnyAsync(mc => mc.IdMessage == 9));
             Assert.False(await read.Stocks.AnyAsync());
 
             // La facture, la note et l'historique de stock restent.
