@@ -145,7 +145,8 @@ namespace projetGroupy2Back.Views
                     continue;
                 }
 
-                var stock = await context.Stocks.FirstOrDefaultAsync(s => s.IdProduit == idProduit);
+                var stock = context.Stocks.Local.FirstOrDefault(s => s.IdProduit == idProduit)
+                            ?? await context.Stocks.FirstOrDefaultAsync(s => s.IdProduit == idProduit);
                 if (stock == null)
                 {
                     stock = new Stock
@@ -649,6 +650,7 @@ namespace projetGroupy2Back.Views
                     var entity = await context.Stocks
                         .Include(s => s.Produit)
                         .FirstOrDefaultAsync(s => s.Id == selected.Id);
+                    if (selected != SelectedStock) return;
 
                     if (entity is null || entity.Produit?.IdVendeur != vendeurId)
                     {
@@ -670,6 +672,7 @@ namespace projetGroupy2Back.Views
                         .OrderByDescending(m => m.DateMouvement)
                         .ThenByDescending(m => m.Id)
                         .ToListAsync();
+                    if (selected != SelectedStock) return;
 
                     Mouvements.Clear();
                     foreach (var m in mouvements) Mouvements.Add(m);
