@@ -201,8 +201,11 @@ namespace projetGroupy2Back.Views
                 }
             }
 
+            private int _messageClientsLoad;
+
             private async System.Threading.Tasks.Task LoadMessageClientsAsync()
             {
+                var load = ++_messageClientsLoad;
                 MessageClients.Clear();
                 if (SelectedMessage == null || SelectedMessage.IdMessage <= 0)
                     return;
@@ -229,6 +232,7 @@ namespace projetGroupy2Back.Views
                             DateLu = x.mc.DateLu
                         })
                         .ToListAsync();
+                    if (load != _messageClientsLoad) return;
 
                     foreach (var r in rows) MessageClients.Add(r);
                 }
@@ -384,7 +388,7 @@ namespace projetGroupy2Back.Views
                         .AnyAsync(mc => mc.IdMessage == SelectedMessage.IdMessage && mc.IdClient == idClient);
                     DebugDb.Log($"[SendToClients] Déjà envoyé = {already}");
                     if (already)
-                        return (true, "Déjà envoyé à ce client (message_client existe déjà).", 0);
+                        return (false, "Déjà envoyé à ce client (message_client existe déjà).", 0);
 
                     ctx.MessageClients.Add(new MessageClient
                     {
