@@ -68,7 +68,7 @@ namespace projetGroupy2Back.Views
 
         private void AboutButton_Click(object sender, RoutedEventArgs e)
         {
-            ShowView(new ExpeditionsView());
+            ShowText("projetGroupy2Back\nBack-office vendeur de la boutique d'achats groupés Groupy");
         }
 
         private void ExpeditionsButton_Click(object sender, RoutedEventArgs e)
