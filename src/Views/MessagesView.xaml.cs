@@ -174,9 +174,8 @@ namespace projetGroupy2Back.Views
                     }
 
                     var vendeurId = CurrentSession.CurrentVendeurId.Value;
-                    List<projetGroupy2Back.Models.Message> rows;
                     using var ctx = new GroupyContext();
-                    rows = await ctx.Messages
+                    var rows = await ctx.Messages
                         .AsNoTracking()
                         .Where(m => m.IdVendeur == vendeurId)
                         .OrderByDescending(m => m.DateCreation)

@@ -76,10 +76,10 @@ public partial class ParametreView : Window
 
             IsMenuVisible = _mainWindow?.IsMenuVisible ?? true;
 
-            var paletteHelper = Application.Current.Resources.MergedDictionaries.SelectMany(md => md.MergedDictionaries.Append(md)).OfType<BundledTheme>().FirstOrDefault();
-            if (paletteHelper != null)
+            var bundledTheme = Application.Current.Resources.MergedDictionaries.SelectMany(md => md.MergedDictionaries.Append(md)).OfType<BundledTheme>().FirstOrDefault();
+            if (bundledTheme != null)
             {
-                if (paletteHelper.PrimaryColor is { } primary && paletteHelper.SecondaryColor is { } secondary)
+                if (bundledTheme.PrimaryColor is { } primary && bundledTheme.SecondaryColor is { } secondary)
                 {
                     _selectedPrimaryColor = primary;
                     _selectedSecondaryColor = secondary;
@@ -89,11 +89,11 @@ public partial class ParametreView : Window
 
         private void ApplyTheme()
         {
-            var paletteHelper = Application.Current.Resources.MergedDictionaries.SelectMany(md => md.MergedDictionaries.Append(md)).OfType<BundledTheme>().FirstOrDefault();
-            if (paletteHelper == null) return;
+            var bundledTheme = Application.Current.Resources.MergedDictionaries.SelectMany(md => md.MergedDictionaries.Append(md)).OfType<BundledTheme>().FirstOrDefault();
+            if (bundledTheme == null) return;
 
-            paletteHelper.PrimaryColor = SelectedPrimaryColor;
-            paletteHelper.SecondaryColor = SelectedSecondaryColor;
+            bundledTheme.PrimaryColor = SelectedPrimaryColor;
+            bundledTheme.SecondaryColor = SelectedSecondaryColor;
         }
 
         private bool SetField<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string? name = null)

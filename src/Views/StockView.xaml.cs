@@ -192,10 +192,10 @@ namespace projetGroupy2Back.Views
 
         private async void Add_Click(object sender, RoutedEventArgs e)
         {
-            var ok = await _vm.TryAddAsync();
-            if (!ok.Ok)
+            var result = await _vm.TryAddAsync();
+            if (!result.Ok)
             {
-                MessageBox.Show(ok.Error, "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(result.Error, "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -204,10 +204,10 @@ namespace projetGroupy2Back.Views
 
         private async void Update_Click(object sender, RoutedEventArgs e)
         {
-            var ok = await _vm.TryUpdateAsync();
-            if (!ok.Ok)
+            var result = await _vm.TryUpdateAsync();
+            if (!result.Ok)
             {
-                MessageBox.Show(ok.Error, "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(result.Error, "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -230,10 +230,10 @@ namespace projetGroupy2Back.Views
 
             if (confirm != MessageBoxResult.Yes) return;
 
-            var ok = await _vm.TryDeleteSelectedAsync();
-            if (!ok.Ok)
+            var result = await _vm.TryDeleteSelectedAsync();
+            if (!result.Ok)
             {
-                MessageBox.Show(ok.Error, "Suppression", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(result.Error, "Suppression", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
@@ -242,10 +242,10 @@ namespace projetGroupy2Back.Views
 
         private async void MoveIn_Click(object sender, RoutedEventArgs e)
         {
-            var ok = await _vm.TryAddMovementAsync("entree");
-            if (!ok.Ok)
+            var result = await _vm.TryAddMovementAsync("entree");
+            if (!result.Ok)
             {
-                MessageBox.Show(ok.Error, "Mouvement", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(result.Error, "Mouvement", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
@@ -254,10 +254,10 @@ namespace projetGroupy2Back.Views
 
         private async void MoveOut_Click(object sender, RoutedEventArgs e)
         {
-            var ok = await _vm.TryAddMovementAsync("sortie");
-            if (!ok.Ok)
+            var result = await _vm.TryAddMovementAsync("sortie");
+            if (!result.Ok)
             {
-                MessageBox.Show(ok.Error, "Mouvement", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(result.Error, "Mouvement", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
